@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using VallaLio.Business.Etl.Service.Utils;
-using VallaLio.Seed.NLayer.Application;
 using VallaLio.Seed.NLayer.Domain;
 
 namespace VallaLio.Business.Etl.Domain.EtlContext
