@@ -71,6 +71,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
                 ValidSinceDate = etlOperation.ValidSinceDate,
                 ValidToDate = etlOperation.ValidToDate,
                 Executions = etlOperation.Executions?.Select(e => new EtlOperationExecutionDto {
+                    Started = e.Started,
                     Completed = e.Completed,
                     Logs = e.Logs?.Select((l) => new EtlOperationExecutionLogDto() {
                         Id = l.Id,

@@ -143,7 +143,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
             {
                 StringConverter.Default.TryConvert(lowerLimit, out var lowerboundary);
                 StringConverter.Default.TryConvert(upperLimit, out var upperboundary);
-                if (lowerboundary.GetType() == typeof(DateTimeOffset) && upperboundary?.GetType() == typeof(DateTimeOffset))
+                if (lowerboundary?.GetType() == typeof(DateTimeOffset) && upperboundary?.GetType() == typeof(DateTimeOffset))
                 {
                     DateTimeOffset lowerDateTimeOffset = (DateTimeOffset)lowerboundary;
                     DateTimeOffset upperDateTimeOffset = (DateTimeOffset)upperboundary;
@@ -262,7 +262,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
         /// <summary>
         /// On failure, RowOffset goes back to the start of the current set, counted from the run's
         /// first offset. For example, a start of 200, a source offset of 1250 and a SetSize of 500
-        /// give 1250 - (1050 % 500) = 1200. A SetSize of 0 skips the modulo. Returns null when the
+        /// give 1249 - (1049 % 500) = 1200. A SetSize of 0 skips the modulo. Returns null when the
         /// source is not a SqlSource.
         /// </summary>
         private static EtlOperationExecutionLog NewExecutionLog(int initialRowOffset, Transform t, DateTimeOffset execTime, bool failed, Exception exceptionOrigin)
@@ -273,7 +273,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
                        {
                            RowOffset = (!failed || src.SetSize == 0)
                                             ? src.RowOffset
-                                            : (src.RowOffset - ((src.RowOffset - initialRowOffset) % src.SetSize)),
+                                            : (src.RowOffset - 1 - ((src.RowOffset - 1 - initialRowOffset) % src.SetSize)),
                            LastRun = execTime,
                            BatchOffset = src.BatchOffset,
                            SetOffset = src.SetOffset,
