@@ -101,22 +101,31 @@ namespace VallaLio.Stubs.SqlServer
 
                     var reader = new BinaryReader(new MemoryStream(payload), Encoding.Unicode);
                     var response = new TokenWriter();
-                    switch (type)
+                    try
                     {
-                        case 0x12: PreLogin(response); break;
-                        case 0x10: Login(reader, response); break;
-                        case 0x01: SkipHeaders(reader); Execute(Encoding.Unicode.GetString(payload, (int)reader.BaseStream.Position, payload.Length - (int)reader.BaseStream.Position), null, response, false); break;
-                        case 0x03: Rpc(reader, response); break;
-                        case 0x0E: TransactionRequest(reader, response); break;
-                        case 0x06: response.Done(0x20, 0, 0, 0xFD); break;
-                        default: throw new NotSupportedException("TDS message type " + type);
+                        switch (type)
+                        {
+                            case 0x12: PreLogin(response); break;
+                            case 0x10: Login(reader, response); break;
+                            case 0x01: SkipHeaders(reader); Execute(Encoding.Unicode.GetString(payload, (int)reader.BaseStream.Position, payload.Length - (int)reader.BaseStream.Position), null, response, false); break;
+                            case 0x03: Rpc(reader, response); break;
+                            case 0x0E: TransactionRequest(reader, response); break;
+                            case 0x06: response.Done(0x20, 0, 0, 0xFD); break;
+                            default: throw new NotSupportedException("TDS message type " + type);
+                        }
+                    }
+                    catch (NotSupportedException e)
+                    {
+                        response = new TokenWriter();
+                        response.Error(50000, e.Message);
+                        response.Done(0x02, 0, 0, 0xFD);
                     }
                     Send(response.ToArray());
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
-                // The client went away.
+                // The client went away or sent what the stand-in does not read: the connection is closed.
             }
             finally
             {
