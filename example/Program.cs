@@ -18,7 +18,7 @@ namespace VallaLio.Business.Etl.Example
         {
             Run("Source", "DROP TABLE IF EXISTS People; CREATE TABLE People (Id INT PRIMARY KEY, Name NVARCHAR(50))");
             foreach (var id in Enumerable.Range(1, 10))
-                Run("Source", "INSERT INTO People (Id, Name) VALUES (@Id, @Name)", id, "Person " + id);
+                Run("Source", "INSERT INTO People (Id, Name) VALUES (@Id, @Name)", new SqlParameter("@Id", id), new SqlParameter("@Name", "Person " + id));
             Run("Target", "DROP TABLE IF EXISTS PeopleCopy; CREATE TABLE PeopleCopy (Id INT PRIMARY KEY, Name NVARCHAR(50))");
 
             var now = DateTimeOffset.UtcNow;
@@ -69,17 +69,13 @@ namespace VallaLio.Business.Etl.Example
             }
         }
 
-        private static void Run(string database, string sql, params object[] values)
+        private static void Run(string database, string sql, params SqlParameter[] parameters)
         {
             using (var conn = new SqlConnection(ConfigurationManager.AppSettings[database]))
             {
                 conn.Open();
                 var cmd = new SqlCommand(sql, conn);
-                if (values.Length > 0)
-                {
-                    cmd.Parameters.AddWithValue("@Id", values[0]);
-                    cmd.Parameters.AddWithValue("@Name", values[1]);
-                }
+                cmd.Parameters.AddRange(parameters);
                 cmd.ExecuteNonQuery();
             }
         }

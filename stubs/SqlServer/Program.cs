@@ -267,7 +267,9 @@ namespace VallaLio.Stubs.SqlServer
             }
             if (rpc)
             {
-                w.Token(0x79, BitConverter.GetBytes(0));
+                // RETURNSTATUS 0: the token has no length before its int.
+                w.Write((byte)0x79);
+                w.Write(0);
                 w.Done(0, 0, 0, 0xFE);
             }
             else
@@ -505,8 +507,7 @@ namespace VallaLio.Stubs.SqlServer
         public void Token(byte token, byte[] data)
         {
             Write(token);
-            if (token != 0x79)
-                Write((ushort)data.Length);
+            Write((ushort)data.Length);
             Write(data);
         }
 
