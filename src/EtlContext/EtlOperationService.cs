@@ -57,10 +57,10 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
         public void ExecuteOperation(EtlOperationDto operationDto, Func<IRow, object, RowOperation> rowOpFunc)
         {
             // Returns with no work when a start day is set and either today (UTC) is another
-            // weekday or the newest execution has no Completed time.
+            // weekday or the newest execution has no Completed time. With no execution yet, it runs.
             if (operationDto.OperationStartDay != null
                 && (operationDto.OperationStartDay != DateTimeOffset.UtcNow.DayOfWeek
-                    || operationDto.Executions?.OrderByDescending(e => e.Started).First().Completed == null))
+                    || operationDto.Executions?.OrderByDescending(e => e.Started).FirstOrDefault() is { Completed: null }))
             {
                 return; // no es el día de inicio o ya se está ejecutando en este momento
             }

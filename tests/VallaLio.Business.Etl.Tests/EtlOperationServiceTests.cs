@@ -133,8 +133,16 @@ namespace VallaLio.Business.Etl.Tests
         }
 
         [Fact]
-        public void DoesNothingOnAnotherDayOrWhileTheNewestExecutionRuns()
+        public void RunsOnTheStartDayUnlessTheNewestExecutionRuns()
         {
+            db.People("Source", "StartDay", 1);
+            db.People("Target", "StartDayFirst");
+            db.People("Target", "StartDayUnlogged");
+            var first = Operation("First", "SELECT Id, Name FROM StartDay WHERE Id > @LowerBoundary ORDER BY Id", "StartDayFirst");
+            first.OperationStartDay = DateTimeOffset.UtcNow.DayOfWeek;
+            var unlogged = Operation("Unlogged", "SELECT Id, Name FROM StartDay WHERE Id > @LowerBoundary ORDER BY Id", "StartDayUnlogged");
+            unlogged.OperationStartDay = DateTimeOffset.UtcNow.DayOfWeek;
+            unlogged.Executions = null;
             var otherDay = Operation("OtherDay", "SELECT Id, Name FROM Nowhere", "Nowhere");
             otherDay.OperationStartDay = DateTimeOffset.UtcNow.AddDays(1).DayOfWeek;
             var running = Operation("Running", "SELECT Id, Name FROM Nowhere", "Nowhere");
@@ -142,6 +150,9 @@ namespace VallaLio.Business.Etl.Tests
             running.Executions.Add(new EtlOperationExecution { Started = DateTimeOffset.UtcNow.AddDays(-1), Completed = DateTimeOffset.UtcNow });
             running.Executions.Add(new EtlOperationExecution { Started = DateTimeOffset.UtcNow });
 
+            Assert.NotNull(Run(first).Completed);
+            service.ExecuteOperation(unlogged.ToDto(), (row, src) => RowOperation.Insert);
+            Assert.Single(db.Rows("Target", "SELECT Id FROM StartDayUnlogged"));
             Assert.Null(Run(otherDay));
             Run(running);
             Assert.Equal(2, running.Executions.Count);

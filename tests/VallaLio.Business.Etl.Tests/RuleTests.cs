@@ -48,6 +48,8 @@ namespace VallaLio.Business.Etl.Tests
             sizes.ProcessBatchSize(0, 50);
             Assert.Equal(new object[] { true, 1000, 50 }, new object[] { sizes.doTran, sizes.BatchSize, sizes.SetSize });
             Assert.False(new SqlSource().ProcessBatchSize().doTran);
+            var batchOnly = new SqlSource().ProcessBatchSize(1000);
+            Assert.Equal(new object[] { false, 1000, 0 }, new object[] { batchOnly.doTran, batchOnly.BatchSize, batchOnly.SetSize });
             Assert.Throws<InvalidOperationException>(() => new SqlSource().ProcessBatchSize(1000, 300));
         }
 

@@ -58,6 +58,7 @@ namespace VallaLio.Business.Etl.Tests
             db.People("Target", "SetsFromStart");
             db.People("Target", "SetsFromOffset");
             db.People("Target", "SetsByPlaceholders");
+            db.People("Target", "SetsWithoutBatch");
 
             var fromStart = Source().FromQuery("SELECT Id, Name FROM Sets ORDER BY Id").ProcessBatchSize(4, 2);
             new Transform((ISource)fromStart, (IDestination)Destination("SetsFromStart").ProcessBatchSize(4, 2)).Map("Id").Map("Name").Execute();
@@ -69,10 +70,14 @@ namespace VallaLio.Business.Etl.Tests
             var byPlaceholders = Source().FromQuery("SELECT Id, Name FROM Sets ORDER BY Id DESC OFFSET {OFFSET-RECORD} ROWS FETCH NEXT {TOTAL-RECORD} ROWS ONLY").ProcessBatchSize(2, 1);
             new Transform((ISource)byPlaceholders, Destination("SetsByPlaceholders")).Map("Id").Map("Name").Execute();
 
+            // Without a batch size each set still commits.
+            new Transform(Source().FromTable("Sets"), (IDestination)Destination("SetsWithoutBatch").ProcessBatchSize(0, 2)).Map("Id").Map("Name").Execute();
+
             Assert.Equal(new[] { "1", "2", "3", "4" }, db.Rows("Target", "SELECT Id FROM SetsFromStart ORDER BY Id"));
             Assert.Equal(5, ((SqlSource)fromStart).TotalRows);
             Assert.Equal(new[] { "3", "4", "5" }, db.Rows("Target", "SELECT Id FROM SetsFromOffset ORDER BY Id"));
             Assert.Equal(new[] { "4", "5" }, db.Rows("Target", "SELECT Id FROM SetsByPlaceholders ORDER BY Id"));
+            Assert.Equal(5, db.Rows("Target", "SELECT Id FROM SetsWithoutBatch").Count);
         }
 
         [Fact]
@@ -100,7 +105,8 @@ namespace VallaLio.Business.Etl.Tests
                 db.Run("Target", "INSERT INTO ByColumns (Id, Name, Code) VALUES (@p0, 'old', @p1)", id + 10, "n" + id);
             }
 
-            new Transform(Source().FromTable("Changes"), Destination("ByKey")).Map("Id").Map("Name")
+            // One set of three rows: the delete runs inside the set's transaction and commits it.
+            new Transform(Source().FromTable("Changes"), (IDestination)Destination("ByKey").ProcessBatchSize(3, 3)).Map("Id").Map("Name")
                 .DetermineOperation((row, src) => (long)row["Id"] == 3 ? RowOperation.Delete : RowOperation.Update)
                 .Execute();
             var byColumns = Destination("ByColumns").SetUpdateColumns("Name", "Code");
@@ -144,6 +150,14 @@ namespace VallaLio.Business.Etl.Tests
 
             Assert.Equal(new[] { "Name", "Id" }, Source().FromQuery("SELECT Name, Id FROM Fields").GetFieldNames());
             Assert.Equal(new[] { "Id", "Code", "Name" }, Destination("FieldsCopy").GetFieldNames());
+
+            // A caller's open connection stays usable afterwards.
+            using (var conn = new SqlConnection(db.ConnectionString("Source")))
+            {
+                conn.Open();
+                Assert.Equal(new[] { "Id", "Name" }, new SqlSource().Connection(conn).FromTable("Fields").GetFieldNames());
+                Assert.Equal(0L, new SqlCommand("SELECT COUNT(*) FROM Fields", conn).ExecuteScalar());
+            }
         }
 
         [Fact]

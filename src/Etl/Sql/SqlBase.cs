@@ -15,7 +15,8 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
         #region  ---------- Public properties ----------
 
         /// <summary>
-        /// Set by ProcessBatchSize. It is false only when both sizes passed there are zero.
+        /// Set by ProcessBatchSize. It is false when the set size passed there is zero, as each
+        /// transaction spans one set.
         /// </summary>
         public bool doTran;
         
@@ -71,12 +72,12 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
 
         /// <summary>
         /// A batchSize that is not a multiple of setSize throws. When only setSize is given,
-        /// BatchSize keeps its previous value. For example, (1000, 250) gives BatchSize 1000 and
-        /// SetSize 250.
+        /// BatchSize keeps its previous value, and when only batchSize is given, SetSize does. For
+        /// example, (1000, 250) gives BatchSize 1000 and SetSize 250.
         /// </summary>
         public SqlBase ProcessBatchSize(int batchSize = 0, int setSize = 0)
         {
-            if (setSize == 0 && batchSize == 0)
+            if (setSize == 0)
             {
                 doTran = false;
             }
@@ -96,6 +97,10 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
             else if(batchSize == 0 && setSize != 0)
             {
                 SetSize = setSize;
+            }
+            else if (setSize == 0 && batchSize != 0)
+            {
+                BatchSize = batchSize;
             }
 
             return this;
@@ -144,15 +149,15 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
             var fieldNames = new List<string>();
             WithConnection(conn =>
            {
-               var sel = GetSelectCommand(conn);
-               var rd = sel.ExecuteReader(CommandBehavior.KeyInfo);
+               using var sel = GetSelectCommand(conn);
+               using var rd = sel.ExecuteReader(CommandBehavior.KeyInfo);
                var sa = rd.GetSchemaTable();
                if (sa == null) return;
                foreach (DataRow drow in sa.Rows)
                {
                    // Uses the base column name from the schema table, not any alias given in the
-                   // select.
-                   fieldNames.Add((string)drow["BaseColumnName"]);
+                   // select. A column with none, such as an unnamed expression, gives its own name.
+                   fieldNames.Add(drow["BaseColumnName"] as string ?? (string)drow["ColumnName"]);
                }
                
            });
@@ -205,9 +210,14 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
 
                 if (doOpen) ConnectionObject.Open();
 
-                action(this.ConnectionObject);
-
-                if (doOpen) ConnectionObject.Close();
+                try
+                {
+                    action(this.ConnectionObject);
+                }
+                finally
+                {
+                    if (doOpen) ConnectionObject.Close();
+                }
             }
             else if (ConnectionString != null)
             {
@@ -235,12 +245,17 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
 
                 if (doOpen) ConnectionObject.Open();
 
-                foreach (T item in func(ConnectionObject))
+                try
                 {
-                    yield return item;
+                    foreach (T item in func(ConnectionObject))
+                    {
+                        yield return item;
+                    }
                 }
-
-                if (doOpen) ConnectionObject.Close();
+                finally
+                {
+                    if (doOpen) ConnectionObject.Close();
+                }
             }
             else if (ConnectionString != null)
             {

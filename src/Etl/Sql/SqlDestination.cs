@@ -135,7 +135,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                 Console.WriteLine("Insert \n");
                 func(conn, row).ExecuteNonQuery();               
 
-                if (BatchSize > 0 && SetSize > 0 && doTran)
+                if (SetSize > 0 && doTran)
                 {
                     Console.WriteLine("Row number: " + row.Position + "\n Last row?: " + row.IsLastRow);
                     // The last row commits even when the set is only partly full, for example 250
@@ -176,7 +176,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                 Console.WriteLine("Update \n");
                 func(conn, row).ExecuteNonQuery();
 
-                if (BatchSize > 0 && SetSize > 0 && doTran)
+                if (SetSize > 0 && doTran)
                 {
                     Console.WriteLine("Row number: " + row.Position + "\n Last row?: " + row.IsLastRow);
                     if (row.Position % SetSize == 0 || row.IsLastRow)
@@ -195,14 +195,21 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
         }
 
         /// <summary>
-        /// Deletes run outside the set transactions; the command factory decides which transaction,
-        /// if any, the command uses.
+        /// Deletes open no set transaction; the command factory decides which transaction, if any,
+        /// the command uses. A delete that ends a set commits the transaction its set opened.
         /// </summary>
         public SqlDestination DeleteWithCommand(Func<SqlConnection, IRow, SqlCommand> func)
         {
             return DeleteWithAction((conn, row) =>
             {
                 func(conn, row).ExecuteNonQuery();
+
+                if (SetSize > 0 && doTran && (row.Position % SetSize == 0 || row.IsLastRow) && activeTran != null)
+                {
+                    activeTran.Commit();
+                    activeTran.Dispose();
+                    activeTran = null;
+                }
             });
         }
 
@@ -431,6 +438,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                                 var val = row[c];
                                 cmd.Parameters.AddWithValue(c, val ?? DBNull.Value);
                             }
+                            cmd.Transaction = activeTran;
                             return cmd;
                         });
                     }

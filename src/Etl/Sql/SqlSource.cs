@@ -136,7 +136,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                 // stored procedures are read whole.
                 cmd.CommandText = ProcessBatchCommand(cmd); //This creates paginations for sql server.
             }
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             var rowCount = 0;
             
             var table = new DataTable();
