@@ -44,14 +44,14 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
         public EtlOperation GetActiveOperation(string uniqueCode)
         {
             // Name match ignores case. Returns the first match only.
-            var activeOperations = EtlOperationView.GetFirst(o =>
+            var activeOperation = EtlOperationView.GetFirst(o =>
                     o.DeactivatedDate == null
                     && o.ActivatedDate != null
                     && o.ValidSinceDate <= DateTimeOffset.UtcNow
                     && o.ValidToDate > DateTimeOffset.UtcNow
                     && o.Name.Equals(uniqueCode, StringComparison.InvariantCultureIgnoreCase));
 
-            return activeOperations;
+            return activeOperation;
         }
 
         public void ExecuteOperation(EtlOperationDto operationDto, Func<IRow, object, RowOperation> rowOpFunc)
@@ -148,9 +148,9 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
                     DateTimeOffset lowerDateTimeOffset = (DateTimeOffset)lowerboundary;
                     DateTimeOffset upperDateTimeOffset = (DateTimeOffset)upperboundary;
                     TimeSpan difference = upperDateTimeOffset.Subtract(lowerDateTimeOffset);
-                    double totalDaysdifferetence = difference.TotalDays;
+                    double totalDaysDifference = difference.TotalDays;
 
-                    if (operation.Config.MaxExecutionPeriod < totalDaysdifferetence)
+                    if (operation.Config.MaxExecutionPeriod < totalDaysDifference)
                     {
                         upperDateTimeOffset = lowerDateTimeOffset.AddDays((int)operation.Config.MaxExecutionPeriod.Value);
                         upperLimit = upperDateTimeOffset.ToString();
@@ -176,15 +176,15 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
                        .SetRowOffset(rowOffset.GetValueOrDefault())
                    as ISource;
 
-            // For "x.y", schema gets "y" and table gets "x". Without a dot, schema gets the whole
-            // name and table is null.
-            var schema = operation.Config.ToTable.Split('.').Count() > 1 ? operation.Config.ToTable.Split('.')[1] : operation.Config.ToTable;
-            var table = operation.Config.ToTable.Split('.').Count() > 1 ? operation.Config.ToTable.Split('.')[0] : null;
+            // For "x.y", table gets "y" and schema gets "x". Without a dot, table gets the whole
+            // name and schema is null.
+            var table = operation.Config.ToTable.Split('.').Count() > 1 ? operation.Config.ToTable.Split('.')[1] : operation.Config.ToTable;
+            var schema = operation.Config.ToTable.Split('.').Count() > 1 ? operation.Config.ToTable.Split('.')[0] : null;
 
             var dst
                 = new SqlDestination()
                         .Connection(outputConnectionString)
-                        .ToTable(schema, table)
+                        .ToTable(table, schema)
                         .DeleteFirst(operation.Config.DeleteFirst)
                         .ProcessBatchSize(operation.Config.BatchSize.GetValueOrDefault(), operation.Config.SetSize.GetValueOrDefault())
                         .SetRowOffset(rowOffset.GetValueOrDefault())
