@@ -76,7 +76,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
             var outputConnectionString = ConfigurationManager.AppSettings.Get(operation.Config.OutputConnStr);
 
             var execution = operation.Executions?.Count > 0
-                                ? operation.Executions?.OrderByDescending(e => e.Started).First()
+                                ? operation.Executions.OrderByDescending(e => e.Started).First()
                                 : null;
 
             string lowerLimit;
@@ -128,7 +128,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
                                 ? null
                                 : (!operation.Config.IdLimits
                                     ? ConfigurationManager.AppSettings["InitialDate"].ToString()
-                                    : 0.ToString());
+                                    : "0");
 
                 upperLimit = operation.Config.FullTable
                                 ? null
@@ -152,7 +152,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
 
                     if (operation.Config.MaxExecutionPeriod < totalDaysDifference)
                     {
-                        upperDateTimeOffset = lowerDateTimeOffset.AddDays((int)operation.Config.MaxExecutionPeriod.Value);
+                        upperDateTimeOffset = lowerDateTimeOffset.AddDays(operation.Config.MaxExecutionPeriod.Value);
                         upperLimit = upperDateTimeOffset.ToString();
                     }
                 }
@@ -164,7 +164,7 @@ namespace VallaLio.Business.Etl.Domain.EtlContext
             Console.WriteLine("Set size: " + operation.Config.SetSize);
             Console.WriteLine("Ejecuciones totales: " + operation.Executions?.Count);
             Console.WriteLine("Row offset: " + rowOffset);
-            Console.Write("---------------------------------------------------------- \n"); ;
+            Console.Write("---------------------------------------------------------- \n");
             // Source and destination get the same sizes and offset so they stay on the same rows.
             // Null sizes become 0.
             var src

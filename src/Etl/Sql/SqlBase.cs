@@ -57,8 +57,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                 if (int.TryParse(ConfigurationManager.AppSettings["EtlCommandTimeout"], out timeOut))
                     return timeOut;
 
-                timeOut = 30;
-                return timeOut;
+                return 30;
             }
         }
 

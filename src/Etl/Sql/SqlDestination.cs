@@ -22,7 +22,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
         /// Rows go to the insert path by default; the delegate set through DetermineOperation
         /// replaces this.
         /// </summary>
-        public SqlDestination() : base()
+        public SqlDestination()
         {
             GetRowOperation = x => RowOperation.Insert;
         }
@@ -63,7 +63,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                 {
                     // Column names come unescaped from the row, so each field name must already be
                     // a valid SQL identifier and parameter name.
-                    string[] columns = row.Fields.Select(c => c).ToArray();
+                    string[] columns = row.Fields.ToArray();
                     sqlInsert.Append("INSERT INTO " + DestinationTableWithSchema + " (");
                     sqlInsert.Append(string.Join(",", columns));
                     sqlInsert.Append(") VALUES (");
@@ -361,8 +361,8 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                     if (DoUpdate == null)
                     {                        
 
-                        string[] where = new string[] { };
-                        string[] columns = new string[] { };
+                        string[] where;
+                        string[] columns;
 
                         // Key columns are left out of SET so they serve only as the WHERE match.
                         var updateFields = t.GetMappedDestinationFields().Where(c => !pkFields.Contains(c));
@@ -382,7 +382,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
                                 c => DbUtil.SqlServerEscapeTableOrColumnName(c) + "=@" + c).ToArray();
 
                         if (UpdateWhereColumns != null && UpdateWhereColumns.Any())
-                            where = UpdateWhereColumns.Select(c => DbUtil.SqlServerEscapeTableOrColumnName(c) + "=@" + c + ""
+                            where = UpdateWhereColumns.Select(c => DbUtil.SqlServerEscapeTableOrColumnName(c) + "=@" + c
                             ).ToArray();
                         else
                             where =

@@ -196,7 +196,7 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
             // empty result gives no row and returns null.
             cmdClone.CommandText = "SELECT TOP 1 COUNT(*) OVER () AS [RowCont] FROM ( " + commandCloneTextTemp + " ) r";
 
-            var reader = (IDataReader)cmdClone.ExecuteReader();
+            var reader = cmdClone.ExecuteReader();
 
             if (reader.Read()) /* Aqui obtengo los registros */
             {
