@@ -150,9 +150,9 @@ namespace VallaLio.Business.Etl.Domain.Etl.Sql
            {
                using var sel = GetSelectCommand(conn);
                using var rd = sel.ExecuteReader(CommandBehavior.KeyInfo);
-               var sa = rd.GetSchemaTable();
-               if (sa == null) return;
-               foreach (DataRow drow in sa.Rows)
+               var schemaTable = rd.GetSchemaTable();
+               if (schemaTable == null) return;
+               foreach (DataRow drow in schemaTable.Rows)
                {
                    // Uses the base column name from the schema table, not any alias given in the
                    // select. A column with none, such as an unnamed expression, gives its own name.
