@@ -1,5 +1,4 @@
 using VallaLio.Seed.NLayer.Domain;
-using System;
 
 namespace VallaLio.Business.Etl.Domain.EtlContext
 {

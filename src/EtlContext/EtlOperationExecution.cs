@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VallaLio.Business.Etl.Service.Utils;
 using VallaLio.Seed.NLayer.Domain;
 
 namespace VallaLio.Business.Etl.Domain.EtlContext

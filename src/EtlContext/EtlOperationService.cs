@@ -8,7 +8,6 @@ using VallaLio.Business.Etl.Service.EtlContext;
 using VallaLio.Business.Etl.Service.Etl;
 using VallaLio.Business.Etl.Service.Utils;
 using VallaLio.Seed.NLayer.Data;
-using VallaLio.Seed.NLayer.Domain;
 
 
 
